@@ -170,6 +170,8 @@ namespace Photocabine
             // The service executable is expected beside this tool's assembly.
             string path = Path.Combine(Path.GetDirectoryName(
                 Assembly.GetExecutingAssembly().Location), "Photocabine.Process.exe");
+            if (!File.Exists(path))
+                path = Path.ChangeExtension(path, null);
 
             Process proc = new Process();
             ProcessStartInfo start = new ProcessStartInfo(path);

@@ -288,7 +288,8 @@ namespace Photocabine.Process
                                 Log.Debug("EXIT signal");
                                 sw.WriteLine("OK");
                                 sw.Flush();
-                                pipeServer.WaitForPipeDrain();
+                                if (OperatingSystem.IsWindows())
+                                    pipeServer.WaitForPipeDrain();
                                 pipeServer.Disconnect();
                                 Environment.Exit(0);
                                 _server.Stop();
@@ -299,7 +300,8 @@ namespace Photocabine.Process
                             {
                                 sw.WriteLine("OK");
                                 sw.Flush();
-                                pipeServer.WaitForPipeDrain();
+                                if (OperatingSystem.IsWindows())
+                                    pipeServer.WaitForPipeDrain();
                                 pipeServer.Disconnect();
                             }
                             else
@@ -360,7 +362,8 @@ namespace Photocabine.Process
                                     Log.Error("Error execute command", exception);
                                 }
                                 sw.Flush();
-                                pipeServer.WaitForPipeDrain();
+                                if (OperatingSystem.IsWindows())
+                                    pipeServer.WaitForPipeDrain();
                                 pipeServer.Disconnect();
     
                             }
@@ -727,13 +730,16 @@ namespace Photocabine.Process
                         }
                         catch (HttpListenerException)
                         {
-                            output_stream = getResponseStream(http_listener);
+                            output_stream = null;
                         }
                         catch (Exception exception)
                         {
                             Log.Debug("Webserver error",exception);
                         }
                     }                    
+                    // The next viewer is awaited outside the lock, which the live view timer needs meanwhile.
+                    if (output_stream == null)
+                        output_stream = getResponseStream(http_listener);
                 }
 
             }
