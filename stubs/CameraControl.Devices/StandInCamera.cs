@@ -1,5 +1,6 @@
 // Stand-in for a real camera, which this machine doesn't have: what its sensor sees is the .jpg files
-// it is given, in name order, round and round. Each thing it does is written to the log.
+// it is given, in name order, round and round. Each thing it does, but for handing out live view frames,
+// is written to the log.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
