@@ -19,6 +19,7 @@ namespace Photocabine.Tests
         private static readonly string Bin = AppContext.BaseDirectory;
         private static readonly string Scene = Path.GetFullPath(Path.Combine(Bin, "..", "stubs", "scene"));
         private static readonly string LogFile = Path.Combine(Bin, "Photocabine.log");
+        private static readonly byte[][] ScenePictures = Directory.GetFiles(Scene, "*.jpg").Select(File.ReadAllBytes).ToArray();
 
         public void Dispose()
         {
@@ -169,7 +170,7 @@ namespace Photocabine.Tests
 
         private static bool IsScenePicture(byte[] picture)
         {
-            return Directory.GetFiles(Scene, "*.jpg").Any(file => File.ReadAllBytes(file).SequenceEqual(picture));
+            return ScenePictures.Any(scenePicture => scenePicture.SequenceEqual(picture));
         }
 
         private static TcpClient Connect()

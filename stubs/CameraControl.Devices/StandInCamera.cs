@@ -11,7 +11,7 @@ namespace CameraControl.Devices
 {
     public class StandInCamera : ICameraDevice
     {
-        private readonly string[] _scene;
+        private readonly byte[][] _scene;
         private readonly ConcurrentDictionary<object, byte[]> _photos = new ConcurrentDictionary<object, byte[]>();
         private int _seen = -1;
         private int _lastHandle;
@@ -19,7 +19,7 @@ namespace CameraControl.Devices
 
         public StandInCamera(string[] scene)
         {
-            _scene = scene;
+            _scene = Array.ConvertAll(scene, File.ReadAllBytes);
         }
 
         public event Action<PhotoCapturedEventArgs> PhotoCaptured;
@@ -101,7 +101,7 @@ namespace CameraControl.Devices
 
         private byte[] NextPicture()
         {
-            return File.ReadAllBytes(_scene[(uint)Interlocked.Increment(ref _seen) % _scene.Length]);
+            return _scene[(uint)Interlocked.Increment(ref _seen) % _scene.Length];
         }
     }
 }
