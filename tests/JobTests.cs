@@ -1,10 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using Photocabine.Core;
 using Xunit;
 
 namespace Photocabine.Tests
@@ -111,6 +114,8 @@ namespace Photocabine.Tests
         public void WithoutCamera_CameraCommandsAnswerNoCamera()
         {
             Assert.Contains("No camera is connected !", Client("/Autofocus", camera: false));
+            Assert.Contains("No camera is connected !", Client("/C test-none.jpg", camera: false));
+            Assert.Contains("No camera is connected !", Client("/CaptureNoAf", camera: false));
         }
 
         [Fact]
@@ -119,6 +124,18 @@ namespace Photocabine.Tests
             Client("/Init");
             Assert.EndsWith("OK\n", Client("/Exit"));
             WaitFor(() => !ServiceRuns(), "the service to end");
+
+            Client("/Init");
+            Assert.Equal("OK", Send(new Params("Exit").ToString()));
+            WaitFor(() => !ServiceRuns(), "the service to end on the Exit command");
+        }
+
+        [Fact]
+        public void AClientGoneBeforeItsReply_LeavesThePipeAnswering()
+        {
+            Client("/StartLiveView");
+            Send(new Params("StoptLiveView").ToString(), readReply: false);
+            Assert.EndsWith("OK\n", Client("/Autofocus"));
         }
 
         private static string Client(string arguments, bool camera = true)
@@ -143,6 +160,22 @@ namespace Photocabine.Tests
                     throw new TimeoutException("Photocabine " + arguments + " did not end");
                 }
                 return output.Result;
+            }
+        }
+
+        private static string Send(string command, bool readReply = true)
+        {
+            using (var pipe = new NamedPipeClientStream(".", "Photocabine", PipeDirection.InOut))
+            {
+                pipe.Connect(20000);
+                var writer = new StreamWriter(pipe);
+                writer.WriteLine(command);
+                writer.Flush();
+                if (!readReply)
+                    return null;
+                var reply = Task.Run(() => new StreamReader(pipe).ReadLine());
+                Assert.True(reply.Wait(20000), "No reply to " + command);
+                return reply.Result;
             }
         }
 

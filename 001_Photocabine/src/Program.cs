@@ -106,12 +106,15 @@ namespace Photocabine
 
                     // lancer le process pour une demande one shot
                     StartServer();
-                    // This loop ends only when STATUS gets "OK"; each attempt may block up to 20 s
-                    // in Connect.
+                    // This loop ends when STATUS gets "OK", or gives up after 3 attempts; each attempt
+                    // may block up to 20 s in Connect.
+                    int attempts = 0;
                     while (true)
                     {
                         if(SendDataProc("STATUS"))
                             break;
+                        if (++attempts == 3)
+                            return false;
 
                         // SpinWait busy-spins briefly; it does not sleep for 200 ms.
                         System.Threading.Thread.SpinWait(200);
@@ -132,7 +135,7 @@ namespace Photocabine
         {
             try
             {
-                var pipeClient = new NamedPipeClientStream(".", ServerName, PipeDirection.InOut);
+                using var pipeClient = new NamedPipeClientStream(".", ServerName, PipeDirection.InOut);
                 // Throws after 20 s without a server; the catch turns that into false.
                 pipeClient.Connect(20000);
                 StreamReader reader = new StreamReader(pipeClient);
@@ -187,6 +190,9 @@ namespace Photocabine
             // This returns without waiting for the service to be ready; SendData polls with STATUS
             // for that.
             processApp = Process.Start(start);
+            // The service's output is read, and dropped, so that it never waits on a full pipe.
+            processApp.BeginOutputReadLine();
+            processApp.BeginErrorReadLine();
 
         }
     }

@@ -32,6 +32,7 @@ namespace Photocabine.Process
         private static Timer _timer = new Timer(1000);
         private static Timer _livetimer = new Timer(40);
         private static bool _liveViewRunning = false;
+        private static int _liveTickRunning = 0;
 
         public static CameraDeviceManager DeviceManager { get; set; }
 
@@ -182,6 +183,8 @@ namespace Photocabine.Process
 
         private static void _livetimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (Interlocked.Exchange(ref _liveTickRunning, 1) == 1)
+                return;
             lock (_lock)
             {
                 try
@@ -197,6 +200,7 @@ namespace Photocabine.Process
                     Log.Error("Error get live view", exception);
                 }
             }
+            Interlocked.Exchange(ref _liveTickRunning, 0);
         }
 
         private static void _timer_Elapsed(object sender, ElapsedEventArgs e)
@@ -211,6 +215,7 @@ namespace Photocabine.Process
             var time = DateTime.Now - _starTime;
             if (time != null && time.Value.TotalSeconds > _timeout)
             {
+                _starTime = null;
                 try
                 {
                     StopRecord();
@@ -313,6 +318,12 @@ namespace Photocabine.Process
                                     switch (par.Command)
                                     {
                                         case "Exit":
+                                            sw.WriteLine("OK");
+                                            sw.Flush();
+                                            if (OperatingSystem.IsWindows())
+                                                pipeServer.WaitForPipeDrain();
+                                            pipeServer.Disconnect();
+                                            _shouldExit = true;
                                             return 0;
                                         case "StartLiveView":
                                             StarLiveView();
@@ -333,6 +344,7 @@ namespace Photocabine.Process
                                             TransferrFile(par.Param);
                                             break;
                                         case "Capture":
+                                            GetCamera();
                                             _transferFile = par.Param;
                                             if(_liveViewRunning)
                                             {
@@ -345,6 +357,7 @@ namespace Photocabine.Process
                                            
                                             break;
                                         case "CaptureNoAf":
+                                            GetCamera();
                                             new Thread(new ThreadStart(CaptureNoAf)).Start();
                                         break;
                                         case "Init":
@@ -373,6 +386,13 @@ namespace Photocabine.Process
                     catch (Exception exception)
                     {
                         Log.Error("Error starting listen server1", exception);
+                        try
+                        {
+                            pipeServer.Disconnect();
+                        }
+                        catch (Exception)
+                        {
+                        }
                         Thread.Sleep(1000);
                     }
                 }
@@ -707,6 +727,8 @@ namespace Photocabine.Process
                 {
                     Log.Debug("HttpListener", ex);
                     Console.WriteLine(ex.Message);
+                    Thread.Sleep(1000);
+                    continue;
                 }
 
                 Stream output_stream = getResponseStream(http_listener);
