@@ -23,12 +23,12 @@ namespace Photocabine.Process
         private const string ServerName = "Photocabine";
         private static string _transferFile = null;
         private static InputArguments _arguments;
-        private static CameraControl.Devices.Classes.PhotoCapturedEventArgs _args = null;
+        private static CameraControl.Devices.Classes.PhotoCapturedEventArgs _lastPhoto = null;
         private static Object _lock = new Object();
         private static LiveViewData liveData;
         private static bool _shouldExit = false;
         private static int _timeout = 300;
-        private static DateTime? _starTime = null;
+        private static DateTime? _startTime = null;
         private static Timer _timer = new Timer(1000);
         private static Timer _livetimer = new Timer(40);
         private static bool _liveViewRunning = false;
@@ -205,17 +205,17 @@ namespace Photocabine.Process
 
         private static void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (!_starTime.HasValue)
+            if (!_startTime.HasValue)
                 return;
             Task.Factory.StartNew(Timeout);
         }
 
         private static void Timeout()
         {
-            var time = DateTime.Now - _starTime;
+            var time = DateTime.Now - _startTime;
             if (time != null && time.Value.TotalSeconds > _timeout)
             {
-                _starTime = null;
+                _startTime = null;
                 try
                 {
                     StopRecord();
@@ -232,13 +232,13 @@ namespace Photocabine.Process
         {
             try
             {
-                _args = eventargs;
+                _lastPhoto = eventargs;
                 if (!string.IsNullOrEmpty(_transferFile))
                 {
-                    TransferrFile(_transferFile);
+                    TransferFile(_transferFile);
                     _transferFile = null;                   
                     if(_liveViewRunning)
-                     StarLiveView();                 
+                     StartLiveView();                 
                     
                 }
             }
@@ -326,13 +326,13 @@ namespace Photocabine.Process
                                             _shouldExit = true;
                                             return 0;
                                         case "StartLiveView":
-                                            StarLiveView();
+                                            StartLiveView();
                                             break;
                                         case "StoptLiveView":
                                             StopLiveView();
                                             break;
                                         case "StartRecord":
-                                            StarRecord();
+                                            StartRecord();
                                             break;
                                         case "StopRecord":
                                             StopRecord();
@@ -341,7 +341,7 @@ namespace Photocabine.Process
                                             Autofocus();
                                             break;
                                         case "TransferLast":
-                                            TransferrFile(par.Param);
+                                            TransferFile(par.Param);
                                             break;
                                         case "Capture":
                                             GetCamera();
@@ -441,14 +441,14 @@ namespace Photocabine.Process
             } while (ok && okc<35);
         }
 
-        private static void TransferrFile(string paramParam)
+        private static void TransferFile(string fileName)
         {
-            if (_args == null)
+            if (_lastPhoto == null)
                 throw new Exception("No last file or file already transferred!");
-            _args.CameraDevice.TransferFile(_args.Handle, paramParam);
-            _args.CameraDevice.DeleteObject(new DeviceObject() { Handle = _args.Handle});
-            _args.CameraDevice.ReleaseResurce(_args.Handle);
-            _args = null;
+            _lastPhoto.CameraDevice.TransferFile(_lastPhoto.Handle, fileName);
+            _lastPhoto.CameraDevice.DeleteObject(new DeviceObject() { Handle = _lastPhoto.Handle});
+            _lastPhoto.CameraDevice.ReleaseResurce(_lastPhoto.Handle);
+            _lastPhoto = null;
         }
 
         private static void StopRecord()
@@ -481,7 +481,7 @@ namespace Photocabine.Process
             } while (ok && okc < 35);
 
           
-            _starTime = null;
+            _startTime = null;
         }
 
         private static void Capture()
@@ -577,7 +577,7 @@ namespace Photocabine.Process
         }
 
 
-        private static void StarRecord()
+        private static void StartRecord()
         {
             Boolean ok = false;
             int okc = 0;
@@ -605,7 +605,7 @@ namespace Photocabine.Process
                 }
             } while (ok && okc<35);
            
-            _starTime = DateTime.Now;
+            _startTime = DateTime.Now;
 
         }
 
@@ -643,7 +643,7 @@ namespace Photocabine.Process
             } while (ok && okc < 35);
         }
 
-        private static void StarLiveView()
+        private static void StartLiveView()
         {
             Log.Debug("LiveView: Liveview starting");
             Boolean ok = false;
