@@ -414,14 +414,14 @@ namespace Photocabine.Process
 
         private static void Autofocus()
         {
-            Boolean ok = false;
-            int okc =0;
+            bool retry = false;
+            int retries =0;
             var cameraDevice = GetCamera();
             do
             {
                 try
                 {
-                    ok = false;
+                    retry = false;
                     cameraDevice.AutoFocus();
                 }
                 catch (DeviceException exception)
@@ -430,15 +430,15 @@ namespace Photocabine.Process
                     {
                         Thread.Sleep(100);
                         Log.Debug("Retry live view :" + exception.ErrorCode.ToString("X"));
-                        ok = true;
-                        okc++;
+                        retry = true;
+                        retries++;
                     }
                     else
                     {
                         throw;
                     }
                 }
-            } while (ok && okc<35);
+            } while (retry && retries<35);
         }
 
         private static void TransferFile(string fileName)
@@ -453,14 +453,14 @@ namespace Photocabine.Process
 
         private static void StopRecord()
         {
-            Boolean ok = false;
-            int okc = 0;
+            bool retry = false;
+            int retries = 0;
             var cameraDevice = GetCamera();
             do
             {
                 try
                 {
-                    ok = false;
+                    retry = false;
                     cameraDevice.StopRecordMovie();
                  
                 }
@@ -470,15 +470,15 @@ namespace Photocabine.Process
                     {
                         Thread.Sleep(500);
                         Log.Debug("Retry live view stop:" + exception.ErrorCode.ToString("X"));
-                        ok = true;
-                        okc++;
+                        retry = true;
+                        retries++;
                     }
                     else
                     {
                         throw;
                     }
                 }
-            } while (ok && okc < 35);
+            } while (retry && retries < 35);
 
           
             _startTime = null;
@@ -486,14 +486,14 @@ namespace Photocabine.Process
 
         private static void Capture()
         {
-            Boolean ok = false;
-            int okc = 0;
+            bool retry = false;
+            int retries = 0;
             var cameraDevice = GetCamera();
             do
             {
                 try
                 {
-                    ok = false;
+                    retry = false;
                     cameraDevice.CaptureInSdRam = false;
                     cameraDevice.CapturePhoto();
                 }
@@ -503,27 +503,27 @@ namespace Photocabine.Process
                     {
                         Thread.Sleep(100);
                         Log.Debug("Retry capture :" + exception.ErrorCode.ToString("X"));
-                        ok = true;
-                        okc++;
+                        retry = true;
+                        retries++;
                     }
                     else
                     {
                         throw;
                     }
                 }
-            } while (ok && okc < 35);
+            } while (retry && retries < 35);
         }
 
         private static void CaptureLive()
         {
-            Boolean ok = false;
-            int okc = 0;
+            bool retry = false;
+            int retries = 0;
             var cameraDevice = GetCamera();
             do
             {
                 try
                 {
-                    ok = false;
+                    retry = false;
                     _livetimer.Stop();
                     cameraDevice.StopLiveView();
                     Thread.Sleep(250);
@@ -536,27 +536,27 @@ namespace Photocabine.Process
                     {
                         Thread.Sleep(100);
                         Log.Debug("Retry capture :" + exception.ErrorCode.ToString("X"));
-                        ok = true;
-                        okc++;
+                        retry = true;
+                        retries++;
                     }
                     else
                     {
                         throw;
                     }
                 }
-            } while (ok && okc < 35);
+            } while (retry && retries < 35);
         }
 
         private static void CaptureNoAf()
         {
-            Boolean ok = false;
-            int okc = 0;
+            bool retry = false;
+            int retries = 0;
             var cameraDevice = GetCamera();
             do
             {
                 try
                 {
-                    ok = false;
+                    retry = false;
                     cameraDevice.CapturePhotoNoAf();
                 }
                 catch (DeviceException exception)
@@ -565,28 +565,28 @@ namespace Photocabine.Process
                     {
                         Thread.Sleep(100);
                         Log.Debug("Retry capture :" + exception.ErrorCode.ToString("X"));
-                        ok = true;
-                        okc++;
+                        retry = true;
+                        retries++;
                     }
                     else
                     {
                         throw;
                     }
                 }
-            } while (ok && okc < 35);
+            } while (retry && retries < 35);
         }
 
 
         private static void StartRecord()
         {
-            Boolean ok = false;
-            int okc = 0;
+            bool retry = false;
+            int retries = 0;
             var cameraDevice = GetCamera();
             do
             {
                 try
                 {
-                    ok = false;
+                    retry = false;
                     cameraDevice.StartRecordMovie();
                 }
                 catch (DeviceException exception)
@@ -595,15 +595,15 @@ namespace Photocabine.Process
                     {
                         Thread.Sleep(100);
                         Log.Debug("Retry live view :" + exception.ErrorCode.ToString("X"));
-                        ok = true;
-                        okc++;
+                        retry = true;
+                        retries++;
                     }
                     else
                     {
                         throw;
                     }
                 }
-            } while (ok && okc<35);
+            } while (retry && retries<35);
            
             _startTime = DateTime.Now;
 
@@ -611,8 +611,8 @@ namespace Photocabine.Process
 
         private static void StopLiveView()
         {
-            Boolean ok = false;
-            int okc = 0;
+            bool retry = false;
+            int retries = 0;
             Log.Debug("LiveView: Liveview stopping");
             var cameraDevice = GetCamera();
             Thread.Sleep(200);
@@ -620,7 +620,7 @@ namespace Photocabine.Process
             {
                 try
                 {
-                    ok = false;
+                    retry = false;
                     _livetimer.Stop();
                     cameraDevice.StopLiveView();
                     _liveViewRunning = false;
@@ -632,22 +632,22 @@ namespace Photocabine.Process
                     {
                         Thread.Sleep(500);
                         Log.Debug("Retry live view stop:" + exception.ErrorCode.ToString("X"));
-                        ok = true;
-                        okc++;
+                        retry = true;
+                        retries++;
                     }
                     else
                     {
                         throw;
                     }
                 }
-            } while (ok && okc < 35);
+            } while (retry && retries < 35);
         }
 
         private static void StartLiveView()
         {
             Log.Debug("LiveView: Liveview starting");
-            Boolean ok = false;
-            int okc = 0;
+            bool retry = false;
+            int retries = 0;
             var cameraDevice = GetCamera();
             var prohibit =    cameraDevice.GetProhibitionCondition(OperationEnum.LiveView);
             if (string.IsNullOrEmpty(prohibit))
@@ -656,7 +656,7 @@ namespace Photocabine.Process
                 {
                     try
                     {
-                        ok = false;
+                        retry = false;
                         cameraDevice.CaptureInSdRam = false;
                         var device = cameraDevice as CanonSDKBase;
                         if (device != null)
@@ -677,8 +677,8 @@ namespace Photocabine.Process
                         {
                             Thread.Sleep(100);
                             Log.Debug("Retry live view :" + exception.ErrorCode.ToString("X"));
-                            ok = true;
-                            okc++;
+                            retry = true;
+                            retries++;
                         }
                         else
                         {
@@ -691,15 +691,15 @@ namespace Photocabine.Process
                         {
                             Thread.Sleep(100);
                             Log.Debug("Retry live view :");
-                            ok = true;
-                            okc++;
+                            retry = true;
+                            retries++;
                         }
                         else
                         {
                             throw;
                         }
                     }
-                } while (ok && okc < 35);
+                } while (retry && retries < 35);
             }
             else
             {
