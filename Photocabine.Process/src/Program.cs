@@ -18,7 +18,7 @@ namespace Photocabine.Process
     
     class Program
     {
-        static readonly ILog _log = LogManager.GetLogger("Photocabine");
+        static readonly ILog _log = LogManager.GetLogger(AppName);
         public const string AppName = "Photocabine";
         private const string ServerName = "Photocabine";
         private static string _transferFile = null;
@@ -268,7 +268,7 @@ namespace Photocabine.Process
         {
             try
             {
-                NamedPipeServerStream pipeServer =   new NamedPipeServerStream("Photocabine",PipeDirection.InOut, 3,PipeTransmissionMode.Byte,PipeOptions.Asynchronous);
+                NamedPipeServerStream pipeServer =   new NamedPipeServerStream(ServerName,PipeDirection.InOut, 3,PipeTransmissionMode.Byte,PipeOptions.Asynchronous);
                 while (true)
                 {
                     try
