@@ -113,7 +113,6 @@ namespace Photocabine.Process
         private static Stream getResponseStream(HttpListener httpList)
         {
             var context = httpList.GetContext();
-            var request = context.Request;
             var response = context.Response;
 
             response.AppendHeader("Cache-Control", "no-cache");
@@ -348,17 +347,17 @@ namespace Photocabine.Process
                                             _transferFile = par.Param;
                                             if(_liveViewRunning)
                                             {
-                                                new Thread(new ThreadStart(CaptureLive)).Start();
+                                                new Thread(CaptureLive).Start();
                                             }
                                             else
                                             {
-                                                new Thread(new ThreadStart(Capture)).Start();
+                                                new Thread(Capture).Start();
                                             }
                                            
                                             break;
                                         case "CaptureNoAf":
                                             GetCamera();
-                                            new Thread(new ThreadStart(CaptureNoAf)).Start();
+                                            new Thread(CaptureNoAf).Start();
                                         break;
                                         case "Init":
                                             

@@ -169,14 +169,12 @@ namespace Photocabine
 
         public static void StartServer()
         {
-            Process processApp = null;
             // The service executable is expected beside this tool's assembly.
             string path = Path.Combine(Path.GetDirectoryName(
                 Assembly.GetExecutingAssembly().Location), "Photocabine.Process.exe");
             if (!File.Exists(path))
                 path = Path.ChangeExtension(path, null);
 
-            Process proc = new Process();
             ProcessStartInfo start = new ProcessStartInfo(path);
             start.WorkingDirectory = Path.GetDirectoryName(path);
             // Redirecting the streams requires UseShellExecute to be false.
@@ -185,11 +183,9 @@ namespace Photocabine
             start.RedirectStandardError = true;
             start.RedirectStandardOutput = true;
 
-            proc.StartInfo = start;
-
             // This returns without waiting for the service to be ready; SendData polls with STATUS
             // for that.
-            processApp = Process.Start(start);
+            Process processApp = Process.Start(start);
             // The service's output is read, and dropped, so that it never waits on a full pipe.
             processApp.BeginOutputReadLine();
             processApp.BeginErrorReadLine();
