@@ -13,11 +13,11 @@ using Xunit;
 namespace Photocabine.Tests
 {
     /// <summary>
-    /// Each job run as a user runs it: the built client in its own process, against the service that it starts,
+    /// Each command run as a user runs it: the built client in its own process, against the service that it starts,
     /// whose camera is the stand-in looking at stubs/scene. The service holds one pipe name and port 8083:
     /// xunit runs the tests of one class one at a time, and each test ends the service with /Exit.
     /// </summary>
-    public sealed class JobTests : IDisposable
+    public sealed class CommandTests : IDisposable
     {
         private static readonly string Bin = AppContext.BaseDirectory;
         private static readonly string Scene = Path.GetFullPath(Path.Combine(Bin, "..", "stubs", "scene"));
